@@ -433,7 +433,7 @@ namespace PhotoSyncService {
 									{ "Content-Type", "application/json" },
 									{ "Pragma", "no-cache"},
 									{ "Cache-Control", "no-cache, pre-check=0, post-check=0"},
-									{ "Content-Length", responseText.Length.ToString() },
+									{ "Content-Length", Encoding.UTF8.GetByteCount(responseText).ToString() },
 									{ "Vary", "Accept-Encoding" },
 									{ "charset", "UTF-8" }
 								}
@@ -467,7 +467,7 @@ namespace PhotoSyncService {
 									{ "Content-Type", "application/json" },
 									{ "Pragma", "no-cache"},
 									{ "Cache-Control", "no-cache, pre-check=0, post-check=0"},
-									{ "Content-Length", responseText.Length.ToString() },
+									{ "Content-Length", Encoding.UTF8.GetByteCount(responseText).ToString() },
 									{ "Vary", "Accept-Encoding" },
 									{ "charset", "UTF-8" }
 								}
