@@ -305,7 +305,7 @@ namespace PhotoSyncService {
 			catch(Exception) {
 			}
 
-			return ".writing-" + identifier + ".tmp";
+			return ".writing-" + MakeValidFileName(identifier) + ".tmp";
 		}
 
 		protected string sessionForRequest(HttpRequestHead request) {

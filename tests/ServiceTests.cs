@@ -185,6 +185,12 @@ namespace PhotoSyncService.Tests {
 			await put("/h.jpg", "two", "X-Session", "s2");
 			await put("/i.jpg", "one again", "X-Session", "s1");
 
+			// A session's temporary file stays in the save folder, whatever the session is called.
+			File.WriteAllText(Path.Combine(service.root, "kept.tmp"), "kept");
+			await startTransfer("Three", "Third", "X-Session", "/../../../../kept", "X-PhotoSync-Create-Subdirs", "true");
+			await put("/k.jpg", "three", "X-Session", "/../../../../kept");
+			Assert.True(File.Exists(Path.Combine(service.root, "kept.tmp")));
+
 			Assert.Equal("one", File.ReadAllText(Path.Combine(service.receiveFolder, "One", "First", "g.jpg")));
 			Assert.Equal("two", File.ReadAllText(Path.Combine(service.secondFolder, "Two", "Second", "h.jpg")));
 			Assert.Equal("one again", File.ReadAllText(Path.Combine(service.receiveFolder, "One", "First", "i.jpg")));
