@@ -397,6 +397,20 @@ namespace PhotoSyncService {
 			return Regex.Replace( name, invalidReStr, "_" );
 		}
 
+		private static void sendErrorResponse(IHttpResponseDelegate response, string status) {
+			var responseText = string.Format(responseBody, "ERROR");
+			var responseHead = new HttpResponseHead() {
+				Status = status,
+				Headers = new Dictionary<String, String> {
+					{ "Content-Type", "text/html" },
+					{ "Content-Length", responseText.Length.ToString() },
+					{ "charset", "UTF-8" }
+				}
+			};
+
+			response.OnResponse(responseHead, new BufferedProducer(responseText));
+		}
+
 		public void OnRequest(HttpRequestHead request, IDataProducer requestBody, IHttpResponseDelegate response) {
 			lock (threadLock) {
 
@@ -443,6 +457,7 @@ namespace PhotoSyncService {
 							return;
 						}
 						catch(Exception) {
+							sendErrorResponse(response, "500 Internal Server Error");
 						}
 					}
 					else
@@ -477,7 +492,11 @@ namespace PhotoSyncService {
 							return;
 						}
 						catch(Exception) {
+							sendErrorResponse(response, "500 Internal Server Error");
 						}
+					}
+					else {
+						sendErrorResponse(response, "404 Not Found");
 					}
 				} 
 				else if (request.Method == "PUT") {
@@ -587,6 +606,8 @@ namespace PhotoSyncService {
 								if (!Directory.Exists(nameOfPath)) {
 									if (nameOfPath == null) {
 										setTransferState(transferStateEnd, request, true);
+										sendErrorResponse(response, "500 Internal Server Error");
+										return;
 									}
 								}
 
@@ -653,6 +674,7 @@ namespace PhotoSyncService {
 							}
 							catch(Exception) {
 								setTransferState(transferStateEnd, request, true);
+								sendErrorResponse(response, "500 Internal Server Error");
 							}
 						},
 						error => {
@@ -690,6 +712,11 @@ namespace PhotoSyncService {
 						return;
 					}
 					else {
+						if (!fileCounters.ContainsKey(sessionForRequest(request))) {
+							sendErrorResponse(response, "409 Conflict");
+							return;
+						}
+
 						fileCounterForRequest(request, 1);
 
 						string requestedFile = "";
@@ -753,6 +780,7 @@ namespace PhotoSyncService {
 
 						if (!IsInsideFolder(targetPathForRequest(request), saveFolder)) {
 							setTransferState(transferStateEnd, request, true);
+							sendErrorResponse(response, "403 Forbidden");
 							return;
 						}
 
@@ -763,6 +791,7 @@ namespace PhotoSyncService {
 							}
 							catch(Exception) {
 								setTransferState(transferStateEnd, request, true);
+								sendErrorResponse(response, "500 Internal Server Error");
 								return;
 							}
 						}
@@ -865,6 +894,7 @@ namespace PhotoSyncService {
 									else
 									{
 										setTransferState(transferStateEnd, request, true);
+										sendErrorResponse(response, "500 Internal Server Error");
 										return;
 									}
 								}
@@ -884,6 +914,7 @@ namespace PhotoSyncService {
 											x = new FileInfo(tempFileName);
 										}
 										setTransferState(transferStateEnd, request, true);
+										sendErrorResponse(response, "500 Internal Server Error");
 										return;
 									}
 									try

@@ -80,10 +80,10 @@ namespace PhotoSyncService.Tests {
 			return await response.Content.ReadAsStringAsync();
 		}
 
-		// Sends a PUT that the service is expected not to answer.
-		private async Task putUnanswered(string path, string body, params string[] headers) {
+		// Sends a PUT that the service is expected to refuse, and returns the status it answers within a second.
+		private async Task<HttpStatusCode> putRefused(string path, string body, params string[] headers) {
 			using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(1))) {
-				await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.client.SendAsync(putRequest(path, body, headers), timeout.Token));
+				return (await service.client.SendAsync(putRequest(path, body, headers), timeout.Token)).StatusCode;
 			}
 		}
 
@@ -170,11 +170,16 @@ namespace PhotoSyncService.Tests {
 		}
 
 		[Fact]
-		public async Task subfolderOutsideTheReceiveFolderSavesNothing() {
+		public async Task uploadThatCannotBeSavedIsRefused() {
 			await startTransfer("Phone", "Outside", "X-PhotoSync-Create-Subdirs", "true");
-			await putUnanswered("/f.jpg", "outside", "X-PhotoSync-TargetSubfolders", base64("../escaped"));
-
+			Assert.Equal(HttpStatusCode.Forbidden, await putRefused("/f.jpg", "outside", "X-PhotoSync-TargetSubfolders", base64("../escaped")));
 			Assert.False(Directory.Exists(Path.Combine(service.root, "escaped")));
+
+			// A file stands where the device's folder would be created.
+			await startTransfer("Phone", "Flat", "X-PhotoSync-Create-Subdirs", "false");
+			await put("/Taken", "file");
+			await startTransfer("Taken", "Album", "X-PhotoSync-Create-Subdirs", "true");
+			Assert.Equal(HttpStatusCode.InternalServerError, await putRefused("/g.jpg", "blocked"));
 		}
 
 		[Fact]
@@ -184,6 +189,7 @@ namespace PhotoSyncService.Tests {
 			await put("/g.jpg", "one", "X-Session", "s1");
 			await put("/h.jpg", "two", "X-Session", "s2");
 			await put("/i.jpg", "one again", "X-Session", "s1");
+			Assert.Equal(HttpStatusCode.Conflict, await putRefused("/j.jpg", "never started", "X-Session", "s3"));
 
 			// A session's temporary file stays in the save folder, whatever the session is called.
 			File.WriteAllText(Path.Combine(service.root, "kept.tmp"), "kept");
@@ -200,7 +206,7 @@ namespace PhotoSyncService.Tests {
 		public async Task stopTransferRemovesTheTemporaryFile() {
 			await startTransfer("Phone", "Stop", "X-Session", "stop", "X-PhotoSync-Create-Subdirs", "true");
 			// An empty file is not saved, and its temporary file stays until the transfer stops.
-			await putUnanswered("/empty.jpg", "", "X-Session", "stop");
+			Assert.Equal(HttpStatusCode.InternalServerError, await putRefused("/empty.jpg", "", "X-Session", "stop"));
 			Assert.NotEmpty(Directory.GetFiles(service.tempFolder));
 
 			Assert.Contains("<div>OK</div>", await put("/stopTransfer", "", "X-Session", "stop"));
