@@ -963,9 +963,9 @@ namespace PhotoSyncService {
 												finfo.LastWriteTime = tmpTime;
 											}
 											else {
-												finfo.LastWriteTime = System.DateTime.MinValue;
+												finfo.LastWriteTime = System.DateTime.Now;
 											}
-											finfo.LastAccessTime = System.DateTime.MinValue;
+											finfo.LastAccessTime = System.DateTime.Now;
 										}
 									}
 									else if (k.ToLower().Equals("x-nocount") ) {
