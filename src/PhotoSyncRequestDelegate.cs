@@ -91,10 +91,7 @@ namespace PhotoSyncService {
 			}
 
 			public void OnEnd() {
-				string combined =
-					buffer
-						.Select(b => Encoding.UTF8.GetString(b.Array, b.Offset, b.Count))
-							.Aggregate(string.Empty, (result, next) => result + next);
+				string combined = Encoding.UTF8.GetString(buffer.SelectMany(b => b).ToArray());
 
 				resultCallback(combined);
 			}
