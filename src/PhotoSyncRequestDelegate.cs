@@ -437,7 +437,6 @@ namespace PhotoSyncService {
 
 
 							var responseText = json;
-							var responseProducer = new BufferedProducer(responseText);
 							var responseHead = new HttpResponseHead() {
 								Status = "200 OK",
 								Headers = new Dictionary<String, String> {
@@ -472,7 +471,6 @@ namespace PhotoSyncService {
 
 
 							var responseText = json;
-							var responseProducer = new BufferedProducer(responseText);
 							var responseHead = new HttpResponseHead() {
 								Status = "200 OK",
 								Headers = new Dictionary<String, String> {
@@ -654,7 +652,6 @@ namespace PhotoSyncService {
 								}
 
 								var responseText = string.Format(responseBody, "OK");
-								var responseProducer = new BufferedProducer(responseText);
 								var responseHead = new HttpResponseHead() {
 									Status = "200 OK",
 									Headers = new Dictionary<String, String> {
@@ -685,7 +682,6 @@ namespace PhotoSyncService {
 								setTransferState(transferStateEnd, request);
 
 								var responseText = string.Format(responseBody, "OK");
-								var responseProducer = new BufferedProducer(responseText);
 								var responseHead = new HttpResponseHead() {
 									Status = "200 OK",
 									Headers = new Dictionary<String, String> {
@@ -905,11 +901,6 @@ namespace PhotoSyncService {
 										File.Copy (tempFileName, saveTo);
 									}
 									catch(Exception) {
-										FileInfo x;
-										if (File.Exists(tempFileName)) 
-										{
-											x = new FileInfo(tempFileName);
-										}
 										setTransferState(transferStateEnd, request, true);
 										sendErrorResponse(response, "500 Internal Server Error");
 										return;
@@ -932,7 +923,7 @@ namespace PhotoSyncService {
 										permissions.SetAccessRuleProtection(false, false);
 										var entriestoremove = permissions.GetAccessRules(true, false, typeof(System.Security.Principal.NTAccount));
 										foreach ( System.Security.AccessControl.FileSystemAccessRule inherited in entriestoremove) {
-											bool result = permissions.RemoveAccessRule(inherited); 
+											permissions.RemoveAccessRule(inherited);
 										}
 										ninfo.SetAccessControl(permissions);
 									}
@@ -978,7 +969,6 @@ namespace PhotoSyncService {
 
 							lastSavedFile = saveTo;
 							var responseText = string.Format(responseBody, "OK");
-							var responseProducer = new BufferedProducer(responseText);
 							var responseHead = new HttpResponseHead() {
 								Status = "200 OK",
 								Headers = new Dictionary<String, String> {
