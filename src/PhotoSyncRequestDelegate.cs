@@ -875,7 +875,7 @@ namespace PhotoSyncService {
 								}
 							}
 							else {
-								bool copiedfile = false;
+								bool moveFailed = false;
 
 								try {
 									FileInfo x = new FileInfo(tempFileName);
@@ -892,10 +892,10 @@ namespace PhotoSyncService {
 									}
 								}
 								catch(Exception) {
-									copiedfile = true;
+									moveFailed = true;
 								}
 
-								if (copiedfile)
+								if (moveFailed)
 								{
 									try {
 										File.Copy (tempFileName, saveTo);
